@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Input;
+using System.Windows.Media.Imaging;
 using System.Xml.Linq;
 
 using System.Reflection;
@@ -220,6 +221,10 @@ namespace Melralia.SmartiU.Client.Update
 			set
 			{
 				_isExpanded = value;
+				Header = _isExpanded ? "Less Information" : "More Information";
+				if (_isExpanded)
+					Message = _tempmessage;
+
 				OnPropertyChanged("IsExpanded");
 			}
 		}
@@ -238,8 +243,8 @@ namespace Melralia.SmartiU.Client.Update
 		}
 
 		/// <summary>
-		/// Appends one line on the UI thread while the calling worker waits. After the panel is
-		/// expanded, the box shows the full log from the next line sent onward.
+		/// Appends one line on the UI thread while the calling worker waits. While the panel is
+		/// expanded, the box shows the full log.
 		/// </summary>
 		void SendMessage(string msg)
 		{
@@ -268,6 +273,8 @@ namespace Melralia.SmartiU.Client.Update
 		/// </summary>
 		public void Start()
 		{
+			Initialize();
+
 			try
 			{
 				// Both assignments raise Count notifications, so the bound bar moves to 0.1 and
@@ -356,6 +363,12 @@ namespace Melralia.SmartiU.Client.Update
 				{
 					string newAutoImageFile = Path.Combine(LocalService.StartupPath, @"Theme\auto.png");
 					FileInfo fileinfo = new FileInfo(newAutoImageFile);
+
+					if (fileinfo.Exists)
+					{
+						CustomizeResouce.Logo = new BitmapImage(new Uri(fileinfo.FullName));
+						CustomizeResouce.Use = true;
+					}
 				}
 
 				try
@@ -538,10 +551,10 @@ namespace Melralia.SmartiU.Client.Update
 
 		void OnDownloadChanged(object sender, DownloadChangedEventArgs e)
 		{
-			// The format "#,###" groups digits and prints nothing for zero. For a numeric value,
-			// 1234567 gives "1,234,567KB / " and 0 gives "KB / ".
-			ProgressMessage1 = string.Format("{0:#,###}KB / ", e.Current);
-			ProgressMessage2 = string.Format("{0:#,###}KB", e.Total);
+			// The format "#,##0" groups digits, so 1234567 gives "1,234,567KB / " and 0 gives
+			// "0KB / ".
+			ProgressMessage1 = string.Format("{0:#,##0}KB / ", e.Current);
+			ProgressMessage2 = string.Format("{0:#,##0}KB", e.Total);
 		}
 		void OnDownloadProgressMessage(object sender, DownloadProgressMessageEventArgs e)
 		{
