@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Melralia.SmartiU.Client.Update;
 using Xunit;
 
@@ -13,7 +14,7 @@ namespace AutoUpgrade.Tests
 		{
 			string path = Environment.GetEnvironmentVariable("PATH");
 			if (!path.StartsWith(LocalService.StartupPath))
-				Environment.SetEnvironmentVariable("PATH", LocalService.StartupPath + ":" + path);
+				Environment.SetEnvironmentVariable("PATH", LocalService.StartupPath + Path.PathSeparator + path);
 			Write(@"lib\a.dll", "a");
 		}
 
