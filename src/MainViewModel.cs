@@ -392,6 +392,7 @@ namespace Melralia.SmartiU.Client.Update
 				{
 					//다운로드 시작
 					asmDown.StartAssemblyDown(ref isFileSets);
+					fsw.Dispose();
 					// Reached only if StartAssemblyDown returns without throwing. Registration in
 					// turn runs only after the upgrade is marked complete.
 					UpdateHelper.CompleteUpgrade();
@@ -406,8 +407,8 @@ namespace Melralia.SmartiU.Client.Update
 				catch (Exception exception)
 				{
 					// Any failure inside the download block, WebException included, ends here
-					// without restoring the previous files. The outer catches and
-					// RestoreAssemblyInformation only see failures outside this block.
+					// and puts the previous files back before the login program starts.
+					UpdateHelper.RestoreAssemblyInformation();
 					success = false;
 					string msg = "Downloading failure! Execute program again"; 
 					
@@ -517,8 +518,9 @@ namespace Melralia.SmartiU.Client.Update
 		{
 			// Created and Changed can both fire for one new file, often several times, so the same
 			// path arrives repeatedly.
-			if (!_ocxs.Contains(e.FullPath))
-				_ocxs.Add(e.FullPath);
+			lock (_ocxs)
+				if (!_ocxs.Contains(e.FullPath))
+					_ocxs.Add(e.FullPath);
 		}
 
 		bool OnCertificateValidationCallBack(object sender,
@@ -542,8 +544,9 @@ namespace Melralia.SmartiU.Client.Update
 			{
 				string fullName = Path.Combine(_ocxFolder, item);
 
-				if (!_ocxs.Contains(fullName))
-					_ocxs.Add(fullName);
+				lock (_ocxs)
+					if (!_ocxs.Contains(fullName))
+						_ocxs.Add(fullName);
 			}
 		}
 		#endregion
@@ -554,7 +557,10 @@ namespace Melralia.SmartiU.Client.Update
 			if (_ocxs != null || _ocxs.Count > 0)
 			{
 				RegisterHelper helper = new RegisterHelper(true, false, true);
-				bool success = helper.Register(_ocxs.ToArray());
+				string[] ocxs;
+				lock (_ocxs)
+					ocxs = _ocxs.ToArray();
+				bool success = helper.Register(ocxs);
 			}
 		}
 		#endregion

@@ -453,6 +453,7 @@ namespace Melralia.SmartiU.Client.Update
 				{
 					//다운로드 시작
 					asmDown.StartAssemblyDown(ref isFileSets);
+					fsw.Dispose();
 					// Reached only if the download returned without throwing. Registration follows
 					// only after this.
 					UpdateHelper.CompleteUpgrade();
@@ -467,8 +468,8 @@ namespace Melralia.SmartiU.Client.Update
 				catch (Exception exception)
 				{
 					// Any failure in the download block, WebException included, lands here and
-					// does not call RestoreAssemblyInformation. The outer catches only see
-					// failures outside this block.
+					// puts the previous files back before the login program starts.
+					UpdateHelper.RestoreAssemblyInformation();
 					success = false;
 					string msg = "Downloading failure! Execute program again";
 
@@ -589,8 +590,9 @@ namespace Melralia.SmartiU.Client.Update
 		void OnWatcherChanged(object sender, FileSystemEventArgs e)
 		{
 			// Created and Changed can both fire for one file, so the same path arrives repeatedly.
-			if (!_ocxs.Contains(e.FullPath))
-				_ocxs.Add(e.FullPath);
+			lock (_ocxs)
+				if (!_ocxs.Contains(e.FullPath))
+					_ocxs.Add(e.FullPath);
 		}
 
 		bool OnCertificateValidationCallBack(object sender,
@@ -613,8 +615,9 @@ namespace Melralia.SmartiU.Client.Update
 			{
 				string fullName = Path.Combine(_ocxFolder, item);
 
-				if (!_ocxs.Contains(fullName))
-					_ocxs.Add(fullName);
+				lock (_ocxs)
+					if (!_ocxs.Contains(fullName))
+						_ocxs.Add(fullName);
 			}
 		}
 		#endregion
@@ -625,7 +628,10 @@ namespace Melralia.SmartiU.Client.Update
 			if (_ocxs != null || _ocxs.Count > 0)
 			{
 				RegisterHelper helper = new RegisterHelper(true, false, true);
-				bool success = helper.Register(_ocxs.ToArray());
+				string[] ocxs;
+				lock (_ocxs)
+					ocxs = _ocxs.ToArray();
+				bool success = helper.Register(ocxs);
 			}
 		}
 		#endregion
