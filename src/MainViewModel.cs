@@ -200,10 +200,7 @@ namespace Melralia.SmartiU.Client.Update
 				(
 					() =>
 					{
-						string tempStr = msg;
-						tempStr += System.Environment.NewLine;
-
-						Message += tempStr;
+						Message += msg + System.Environment.NewLine;
 					}
 				)
 			);
@@ -560,7 +557,7 @@ namespace Melralia.SmartiU.Client.Update
 				string[] ocxs;
 				lock (_ocxs)
 					ocxs = _ocxs.ToArray();
-				bool success = helper.Register(ocxs);
+				helper.Register(ocxs);
 			}
 		}
 		#endregion
@@ -615,7 +612,7 @@ namespace Melralia.SmartiU.Client.Update
 												};
 			}
 
-			bool success = helper.Register(dllFiles);
+			helper.Register(dllFiles);
 		}
 		#endregion
 	}

@@ -252,10 +252,7 @@ namespace Melralia.SmartiU.Client.Update
 				(
 					() =>
 					{
-						string tempStr = msg;
-						tempStr += System.Environment.NewLine;
-
-						_tempmessage += tempStr;
+						_tempmessage += msg + System.Environment.NewLine;
 
 						if (IsExpanded)
 							Message = _tempmessage;
@@ -631,7 +628,7 @@ namespace Melralia.SmartiU.Client.Update
 				string[] ocxs;
 				lock (_ocxs)
 					ocxs = _ocxs.ToArray();
-				bool success = helper.Register(ocxs);
+				helper.Register(ocxs);
 			}
 		}
 		#endregion
@@ -686,7 +683,7 @@ namespace Melralia.SmartiU.Client.Update
 												};
 			}
 
-			bool success = helper.Register(dllFiles);
+			helper.Register(dllFiles);
 		}
 		#endregion
 
