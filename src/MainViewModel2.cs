@@ -561,9 +561,8 @@ namespace Melralia.SmartiU.Client.Update
 		{
 			Count = Convert.ToDouble(sender);
 
-			// TaskbarItemInfo.ProgressValue runs from 0 to 1, so Count is treated as a percentage
-			// of Maximum 100. For example, 45 becomes 0.45.
-			ProgressValue = Count / 100;
+			// TaskbarItemInfo.ProgressValue runs from 0 to 1.
+			ProgressValue = Count / Maximum;
 		}
 
 		void OnMessageProgress(object sender, EventArgs e)
